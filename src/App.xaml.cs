@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace HikariDenwaProbe
+{
+    public partial class App : Application
+    {
+    }
+}
