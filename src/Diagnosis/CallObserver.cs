@@ -152,8 +152,8 @@ public sealed class CallObserver
     {
         IReadOnlyList<ObservedCall> calls = GetCalls();
         return new ChannelUsage(
-            Holding: calls.Count(c => c.IsHoldingChannel),
-            Talking: calls.Count(c => c.IsTalking),
+            ChannelsInUse: calls.Count(c => c.IsHoldingChannel),
+            TalkingCount: calls.Count(c => c.IsTalking),
             HighWaterMark: _highWaterMark,
             SawChannelLimit: calls.Any(c => c.IsChannelLimit));
     }
@@ -273,7 +273,7 @@ public sealed class CallObserver
 
         // A later SDP naming the same address and port replaces the earlier entry, so the
         // endpoint's audio is counted for the most recent call that announced it.
-        _audioEndpoints[audio.Value] = (call.CallId, IsPbxSideAddress(audio.Value.Address));
+        _audioEndpoints[audio.Value] = (call.CallId, IsPbxSideAddress(audio.Value.Ip));
     }
 
     private bool IsPbxSideAddress(string address) =>

@@ -140,7 +140,7 @@ public static class ProbeVerdict
     private static ProbeVerdictResult? EvaluateIncoming(ProbeEvidence evidence)
     {
         // かかってきていない・試験できなかったなら判定しない
-        if ((evidence.PhoneRang is RangAnswer.NotTested or RangAnswer.CannotTest)
+        if ((evidence.PhoneRang is RangAnswer.Unanswered or RangAnswer.CannotTest)
             && evidence.IncomingCall is null)
             return null;
 
@@ -340,7 +340,7 @@ public static class ProbeVerdict
 
         // Rang and DidNotRing add nothing. DidNotRing has already returned in EvaluateIncoming by
         // this point.
-        if (evidence.PhoneRang == RangAnswer.NotTested)
+        if (evidence.PhoneRang == RangAnswer.Unanswered)
             unchecked_.Add("着信（電話をかけて確かめていません）");
         else if (evidence.PhoneRang == RangAnswer.CannotTest)
             unchecked_.Add("着信（この場では試験できませんでした）");

@@ -137,5 +137,5 @@ public sealed class ProbeSession
         PhoneRang,
         OutgoingTestCall,
         OutgoingConnected,
-        WatchObserved: CaptureHealth is null || CaptureHealth.State != CaptureHealthState.NotSeeingWire);
+        CaptureSeesWire: CaptureHealth is null || CaptureHealth.State != CaptureHealthState.NotSeeingWire);
 }

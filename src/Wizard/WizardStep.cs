@@ -59,6 +59,9 @@ public abstract class WizardStep : UserControl
     public virtual void StartManually() { }
     public virtual void Retry() { }
 
+    /// <summary>中止操作を押した。</summary>
+    public virtual void Abort() { }
+
     /// <summary>左列に出す操作が変わったことを知らせる。</summary>
     public event Action? SideActionsChanged;
     protected void RaiseSideActionsChanged() => SideActionsChanged?.Invoke();

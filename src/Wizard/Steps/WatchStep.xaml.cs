@@ -1,7 +1,6 @@
 using HikariDenwa.Core.Theme;
 using HikariDenwaProbe.Diagnosis;
 using HikariDenwaProbe.Network;
-using HikariDenwaProbe.Wizard.ProbeSteps;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
