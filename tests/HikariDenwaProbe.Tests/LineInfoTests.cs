@@ -11,6 +11,20 @@ public class LineInfoTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
 
+    /// <summary>Asks with the setting pointed at the given server, and clears the setting after.</summary>
+    private static async Task<LineInfoResult> FetchAsync(IPEndPoint server, IPAddress localAddress, Action<string> log)
+    {
+        Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, server.ToString());
+        try
+        {
+            return await LineInfoClient.FetchAsync(localAddress, log, Timeout);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, null);
+        }
+    }
+
     /// <summary>Asks the stand-in, on a free port of this machine, serving the given profile file.</summary>
     private static async Task<(LineInfoResult Result, List<string> Log)> FetchFromStandInAsync(string profilePath)
     {
@@ -20,12 +34,10 @@ public class LineInfoTests
         var log = new List<string>();
         try
         {
-            Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, server.EndPoint.ToString());
-            return (await LineInfoClient.FetchAsync(IPAddress.Loopback, log.Add, Timeout), log);
+            return (await FetchAsync(server.EndPoint, IPAddress.Loopback, log.Add), log);
         }
         finally
         {
-            Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, null);
             stop.Cancel();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
         }
@@ -76,34 +88,21 @@ public class LineInfoTests
         {
             port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
         }
-        Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, new IPEndPoint(IPAddress.Loopback, port).ToString());
         var clock = Stopwatch.StartNew();
-        try
-        {
-            var result = await LineInfoClient.FetchAsync(IPAddress.Loopback, _ => { }, Timeout);
-            Assert.Equal(LineInfoOutcome.NoResponse, result.Outcome);
-            Assert.True(clock.Elapsed < Timeout + TimeSpan.FromSeconds(1));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, null);
-        }
+
+        var result = await FetchAsync(new IPEndPoint(IPAddress.Loopback, port), IPAddress.Loopback, _ => { });
+
+        Assert.Equal(LineInfoOutcome.NoResponse, result.Outcome);
+        Assert.True(clock.Elapsed < Timeout + TimeSpan.FromSeconds(1));
     }
 
     [Fact]
     public async Task AnAddressThisMachineLacksIsNotReady()
     {
-        Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, new IPEndPoint(IPAddress.Loopback, 5060).ToString());
-        try
-        {
-            // An address from the range kept for documentation, which no interface here holds.
-            var result = await LineInfoClient.FetchAsync(IPAddress.Parse("192.0.2.1"), _ => { }, Timeout);
-            Assert.Equal(LineInfoOutcome.NotReady, result.Outcome);
-            Assert.Contains("192.0.2.1", result.Message);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(LineInfoClient.ServerSetting, null);
-        }
+        // An address from the range kept for documentation, which no interface here holds.
+        var result = await FetchAsync(new IPEndPoint(IPAddress.Loopback, 5060), IPAddress.Parse("192.0.2.1"), _ => { });
+
+        Assert.Equal(LineInfoOutcome.NotReady, result.Outcome);
+        Assert.Contains("192.0.2.1", result.Message);
     }
 }
