@@ -229,6 +229,11 @@ namespace HikariDenwaProbe
                 }
 
                 await AbortAndRestoreAsync();
+                // A declined abort or unplug leaves the PC in the line, so the line check waits.
+                if (_watch.IsRunning || _journal.HasPending)
+                {
+                    return;
+                }
             }
 
             ShowLineCheckStep();
@@ -453,8 +458,8 @@ namespace HikariDenwaProbe
 
         private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Work is stopped before asking. If the close is cancelled below, only the timer is
-            // restarted.
+            // Work is stopped before asking. If the close is cancelled below, the timer restarts and
+            // the prepare step is shown again, as when an abort is declined.
             DetachCurrent();
             _watch.Stop();
             _statusTimer.Stop();
@@ -480,6 +485,7 @@ namespace HikariDenwaProbe
             {
                 e.Cancel = true;
                 _statusTimer.Start();
+                ShowPrepareStep();
                 return;
             }
 

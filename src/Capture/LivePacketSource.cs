@@ -14,6 +14,7 @@ public sealed class LivePacketSource : IPacketSource
     private readonly string _adapterId;
     private readonly string _adapterName;
     private LibPcapLiveDevice? _device;
+    private bool _stopped;
 
     public LivePacketSource(string adapterId, string adapterName)
     {
@@ -61,11 +62,14 @@ public sealed class LivePacketSource : IPacketSource
         // ms.
         _device.Open(DeviceModes.Promiscuous, 1000);
         _device.StartCapture();
+        _stopped = false;
     }
 
     public void Stop()
     {
-        if (_device is null) return;
+        // Dispose after Stop does not stop again, so Completed is raised once.
+        if (_device is null || _stopped) return;
+        _stopped = true;
         try
         {
             if (_device.Started) _device.StopCapture();

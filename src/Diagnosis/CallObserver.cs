@@ -39,6 +39,9 @@ public sealed class CallObserver
             // Direction is recomputed from the address the first INVITE came from. A call whose
             // INVITE carried no IP source stays Unknown.
             call.Direction = DetermineDirection(call.SourceAddress);
+            // Audio counted before the address was known is split again by where it went.
+            call.RtpTowardPbx = call.RtpPerEndpoint.Where(p => IsPbxSideAddress(p.Key.Address)).Sum(p => p.Value);
+            call.RtpFromPbx = call.RtpPerEndpoint.Values.Sum() - call.RtpTowardPbx;
         }
 
         // The keys are copied first so the loop does not enumerate the dictionary it writes to.

@@ -23,10 +23,12 @@ public sealed record ObservedCall(
     internal DateTime? AnsweredAt { get; init; }
 
     /// <summary>
-    /// Counts streams only, not direction; zero streams makes both flags false.
+    /// Two streams that both flow the same way are one-way audio. While the PBX address, and so the
+    /// direction, is unknown, only the streams are counted; zero streams makes both flags false.
     /// </summary>
-    public bool RtpBothWays => RtpStreamCount >= 2;
-    public bool RtpOneWayOnly => RtpStreamCount == 1;
+    public bool RtpBothWays =>
+        RtpStreamCount >= 2 && (Direction == CallDirection.Unknown || RtpTowardPbx > 0 && RtpFromPbx > 0);
+    public bool RtpOneWayOnly => RtpStreamCount > 0 && !RtpBothWays;
 
     public bool ReachedRinging => SawRinging;
 

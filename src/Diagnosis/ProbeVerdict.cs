@@ -284,17 +284,18 @@ public static class ProbeVerdict
                 });
         }
 
-        // As on the incoming side, this must precede the ringing check.
+        // As on the incoming side, this must precede the ringing check. On an outgoing call the
+        // same refusal also comes from a called party that is busy.
         if (call.IsChannelLimit)
         {
             return new(
                 ProbeConclusion.Inconclusive,
                 "判定できませんでした",
-                "回線がいっぱいで断られました。同時に使える数の上限に達しています。",
+                "話し中で断られました。かけた先が話し中か、回線の同時に使える数の上限に達しています。",
                 new[]
                 {
-                    "ほかに通話中の電話がないか確かめて、もう一度試してください",
-                    "通話が無いのに断られる場合は、契約している同時通話数と主装置の設定が合っていない可能性があります",
+                    "かけた先が話し中でないか、ほかに通話中の電話がないか確かめて、もう一度試してください",
+                    "かけた先が空いていて通話も無いのに断られる場合は、契約している同時通話数と主装置の設定が合っていない可能性があります",
                 });
         }
 

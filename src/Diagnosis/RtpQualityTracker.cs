@@ -119,9 +119,10 @@ public sealed class RtpQualityTracker
                     var burst = delta - 1;
                     if (burst > MaxBurstLoss) MaxBurstLoss = burst;
                 }
-                // Counts a wrap of the 16-bit counter. For example, last 65530 and now 5 differ by
-                // 65525, so Cycles goes up.
-                if (sequence < _lastSequence && (ushort)(_lastSequence - sequence) >= 32768)
+                // Counts a wrap of the 16-bit counter against the highest sequence, so a late packet
+                // from before the wrap does not count it again. For example, highest 65530 and now
+                // 5 differ by 65525, so Cycles goes up.
+                if (sequence < HighestSequence && (ushort)(HighestSequence - sequence) >= 32768)
                 {
                     Cycles++;
                 }

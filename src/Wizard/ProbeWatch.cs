@@ -82,6 +82,9 @@ public sealed class ProbeWatch : IDisposable
             _ = Task.Delay(TimeSpan.FromSeconds(6)).ContinueWith(_ =>
             {
                 _suppressLinkNoise = false;
+                // The rebuild dropped both links, so the status read now counts as a change even
+                // when it matches the one from before the rebuild.
+                _session.Link = null;
                 SyncLink();
             });
         }

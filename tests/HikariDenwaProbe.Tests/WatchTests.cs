@@ -96,6 +96,13 @@ public class WatchTests
         {
             await Task.Delay(100);
         }
+
+        // Both links were up before the bridge; the settling window still starts once it is built.
+        while (session.BothLinkedAt is null && DateTime.Now < deadline)
+        {
+            await Task.Delay(100);
+        }
+        Assert.True(session.IsBridgeSettling);
         watch.Stop();
 
         Assert.Equal(RegistrationVerdict.Registered, session.Registration?.Verdict);

@@ -136,6 +136,7 @@ public partial class CallTestStep : WizardStep
         // ringing check applies only when no answer was seen.
         var (text, kind) = call switch
         {
+            { IsChannelLimit: true, Direction: CallDirection.Outgoing } => ("⚠ 話し中で断られました（かけた先が話し中か、回線がいっぱいです）", StatusState.Warn),
             { IsChannelLimit: true } => ("⚠ 回線がいっぱいで断られました", StatusState.Warn),
             { SawAnswer: true, RtpBothWays: true } => ("✓ つながって、声が双方向に流れました", StatusState.Ok),
             { SawAnswer: true } => ("⚠ つながりましたが、声が十分に流れていません", StatusState.Warn),

@@ -234,6 +234,7 @@ public partial class PrepareStep : WizardStep
             return;
         }
         (_session.OnuSideAdapter, _session.PbxSideAdapter) = (_session.PbxSideAdapter, _session.OnuSideAdapter);
+        _rolesPicked = true;
         RoleText.Text = _session.OnuSideAdapter.Name + " をONU側にしました（手で入れ替え）。";
         StatusProps.SetState(RoleText, StatusState.Ok);
         _session.Log.Add("ONU側を " + _session.OnuSideAdapter.Name + " に入れ替えました");

@@ -314,7 +314,8 @@ public partial class WatchStep : WizardStep
 
         if (usage.SawChannelLimit)
         {
-            notes.Add("回線がいっぱいで断られた呼があります（契約数と主装置の設定を確認してください）");
+            // An outgoing call to a busy number is refused the same way, so both causes are named.
+            notes.Add("話し中か、回線がいっぱいで断られた呼があります（続くときは契約数と主装置の設定を確認してください）");
         }
 
         // With no notes the join is empty and the line is hidden.
