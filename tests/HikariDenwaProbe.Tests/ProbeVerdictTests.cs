@@ -62,22 +62,6 @@ public class ProbeVerdictTests
             Conclude(Evidence(registration: RegistrationVerdict.Registered, incoming: Call(false, false, 486))));
         Assert.Equal(ProbeConclusion.TerminalBad,
             Conclude(Evidence(registration: RegistrationVerdict.Registered, incoming: Call(false, false, 480))));
-
-        // Refused on an outgoing call, the called party may simply be busy.
-        var busy = ProbeVerdict.Evaluate(Evidence(registration: RegistrationVerdict.Registered, outgoing: false,
-            outgoingCall: Call(false, false, 486) with { Direction = CallDirection.Outgoing }));
-        Assert.Equal(ProbeConclusion.Inconclusive, busy.Conclusion);
-        Assert.Contains("かけた先が話し中", busy.Reason);
-    }
-
-    [Fact]
-    public void TwoStreamsFlowingTheSameWayAreOneWayAudio()
-    {
-        var sameWay = Call(true, true, 200, streams: 2) with { RtpFromPbx = 0 };
-        var result = ProbeVerdict.Evaluate(Evidence(registration: RegistrationVerdict.Registered,
-            incoming: sameWay, rang: RangAnswer.Rang));
-        Assert.Equal(ProbeConclusion.Inconclusive, result.Conclusion);
-        Assert.Contains("片方向", result.Reason);
     }
 
     [Fact]

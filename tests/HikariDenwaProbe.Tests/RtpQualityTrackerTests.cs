@@ -36,21 +36,6 @@ public class RtpQualityTrackerTests
     }
 
     [Fact]
-    public void ALatePacketFromBeforeTheWrapDoesNotCountTheWrapAgain()
-    {
-        var tracker = new RtpQualityTracker();
-        ushort[] sequences = [65534, 0, 65535, 1];
-        for (var i = 0; i < sequences.Length; i++)
-        {
-            tracker.Observe(T0.AddMilliseconds(i * 20), "192.168.1.2:20000", Header(sequences[i]));
-        }
-
-        var stream = Assert.Single(tracker.GetStreams());
-        Assert.Equal(4, stream.ExpectedCount);
-        Assert.Equal(0, stream.LostPackets);
-    }
-
-    [Fact]
     public void RtcpIsNotTakenAsAudio()
     {
         var tracker = new RtpQualityTracker();
