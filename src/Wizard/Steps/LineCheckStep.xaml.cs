@@ -3,7 +3,6 @@ using HikariDenwa.Core.Theme;
 using HikariDenwaProbe.LineInfo;
 using HikariDenwaProbe.Network;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
@@ -299,9 +298,7 @@ public partial class LineCheckStep : WizardStep
     {
         try
         {
-            return NetworkInterface.GetAllNetworkInterfaces()
-                                   .FirstOrDefault(n => string.Equals(n.Id, adapter.Id, StringComparison.OrdinalIgnoreCase))
-                                   ?.GetIPProperties().GetIPv4Properties()?.IsDhcpEnabled
+            return LinkProbe.Find(adapter)?.GetIPProperties().GetIPv4Properties()?.IsDhcpEnabled
                    // 確認できない時は「無効」と断定せず、問い合わせを行う
                    ?? true;
         }
@@ -321,8 +318,7 @@ public partial class LineCheckStep : WizardStep
     {
         // Interface ids are compared ignoring case. The first IPv4 address found may be a 169.254
         // one; RunCoreAsync checks for that after the DHCP test.
-        var nic = NetworkInterface.GetAllNetworkInterfaces()
-                                  .FirstOrDefault(n => string.Equals(n.Id, adapter.Id, StringComparison.OrdinalIgnoreCase));
+        var nic = LinkProbe.Find(adapter);
         return nic?.GetIPProperties().UnicastAddresses
                    .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork
                                         && !IPAddress.IsLoopback(a.Address))?.Address;
