@@ -73,7 +73,7 @@ public sealed class RtpQualityTracker
         // masked gives 72.
         var payloadType = payload[1] & 0x7F;
         // 72〜76 はRTCP(SR/RR/SDES/BYE/APP)の専用値。RTCPもRTPの12バイト以上という下限検査を通り抜けるため、ここで弾く。
-        if (payloadType is >= 72 and <= 76) return null;
+        if (payloadType is >= RtcpPayloadTypeMin and <= RtcpPayloadTypeMax) return null;
 
         // Header fields are big-endian.
         var sequence = (ushort)((payload[2] << 8) | payload[3]);
