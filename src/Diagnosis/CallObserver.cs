@@ -266,7 +266,7 @@ public sealed class CallObserver
             : CallDirection.Incoming;
     }
 
-    private void RegisterAudioEndpoint(string message, CallState call, string? isPbxSideHint)
+    private void RegisterAudioEndpoint(string message, CallState call, string? sourceAddress)
     {
         var audio = SipMessage.TryGetAudioEndpoint(message);
         if (audio is null)

@@ -36,11 +36,11 @@ public static class ProbeVerdict
     /// </summary>
     private static ProbeVerdictResult? EvaluateLink(ProbeEvidence evidence)
     {
-        var l = evidence.Link;
-        if (l is null) return null;
+        var link = evidence.Link;
+        if (link is null) return null;
 
         // Any link verdict other than these two returns null, so the SIP stages decide.
-        switch (l.Verdict)
+        switch (link.Verdict)
         {
             case LinkVerdict.OnuSideDown:
                 return new(
@@ -335,24 +335,24 @@ public static class ProbeVerdict
         }
 
         // Only untried or untestable items are listed. A tried item that failed is left out here.
-        var unchecked_ = new List<string>();
+        var unconfirmed = new List<string>();
         if (!registrationOk)
-            unchecked_.Add("電話の登録（まだ確かめられていません）");
+            unconfirmed.Add("電話の登録（まだ確かめられていません）");
 
         // Rang and DidNotRing add nothing. DidNotRing has already returned in EvaluateIncoming by
         // this point.
         if (evidence.PhoneRang == RangAnswer.Unanswered)
-            unchecked_.Add("着信（電話をかけて確かめていません）");
+            unconfirmed.Add("着信（電話をかけて確かめていません）");
         else if (evidence.PhoneRang == RangAnswer.CannotTest)
-            unchecked_.Add("着信（この場では試験できませんでした）");
+            unconfirmed.Add("着信（この場では試験できませんでした）");
 
         if (evidence.OutgoingConnected is null)
-            unchecked_.Add("発信（電話をかけてもらえていません）");
+            unconfirmed.Add("発信（電話をかけてもらえていません）");
 
         // Empty only when every item was tried but not all succeeded. Example: registration
         // confirmed, the phone rang, and OutgoingConnected is false while the captured outgoing
         // call reached ringing.
-        if (unchecked_.Count == 0)
+        if (unconfirmed.Count == 0)
         {
             return new(
                 ProbeConclusion.Inconclusive,
@@ -368,7 +368,7 @@ public static class ProbeVerdict
         return new(
             ProbeConclusion.Undetermined,
             "まだ分かりません",
-            "確かめられていないことが残っています：" + string.Join("、", unchecked_),
+            "確かめられていないことが残っています：" + string.Join("、", unconfirmed),
             new[]
             {
                 "電話をかけて確かめると、もう少し分かります",

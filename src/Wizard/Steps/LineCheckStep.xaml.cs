@@ -205,14 +205,14 @@ public partial class LineCheckStep : WizardStep
         switch (result.Outcome)
         {
             case LineInfoOutcome.Success:
-                var s = result.Snapshot;
+                var snapshot = result.Snapshot;
                 // Success without a snapshot or without phone service is treated as a line-side
                 // error, not as a healthy line.
-                if (s != null && s.HasPhoneService)
+                if (snapshot != null && snapshot.HasPhoneService)
                 {
                     SetRow(InfoLamp, InfoState, InfoStateDetail, StatusState.Ok,
                         "✓ 回線の情報を読み取りました", null);
-                    ShowNumbers(s);
+                    ShowNumbers(snapshot);
                     ShowResult(StatusState.Ok, "✓ 回線は正常です",
                         "ひかり電話が開通していて、電話番号も読み取れました。\n回線側に問題はありません。主装置のほうを疑ってください。");
                 }
@@ -262,13 +262,13 @@ public partial class LineCheckStep : WizardStep
 
     // ----- 表示 ---------------------------------------------------------
 
-    private void ShowNumbers(LineInfoSnapshot s)
+    private void ShowNumbers(LineInfoSnapshot snapshot)
     {
         var list = new List<string>();
         // The contracted number comes first and is skipped when null. Additional numbers follow in
         // their given order.
-        if (s.ContractedNumber != null) list.Add($"電話番号　　{Format(s.ContractedNumber)}");
-        foreach (var n in s.AdditionalNumbers) list.Add($"追加番号　　{Format(n)}");
+        if (snapshot.ContractedNumber != null) list.Add($"電話番号　　{Format(snapshot.ContractedNumber)}");
+        foreach (var n in snapshot.AdditionalNumbers) list.Add($"追加番号　　{Format(n)}");
         NumberList.ItemsSource = list;
         ReadoutBox.Visibility = Visibility.Visible;
     }
@@ -310,8 +310,8 @@ public partial class LineCheckStep : WizardStep
 
     private static bool IsSelfAssigned(IPAddress address)
     {
-        var b = address.GetAddressBytes();
-        return b.Length == 4 && b[0] == 169 && b[1] == 254;
+        var bytes = address.GetAddressBytes();
+        return bytes.Length == 4 && bytes[0] == 169 && bytes[1] == 254;
     }
 
     private static IPAddress? FindIPv4(WiredAdapter adapter)

@@ -36,10 +36,10 @@ public partial class OrderStep : WizardStep
         _session.Order = Build();
         // Build always returns an object, so an empty order is replaced by null here. Later steps
         // see "no order" only as null.
-        if (_session.Order is { IsEmpty: false } o)
-            _session.Log.Add($"作業指示：番号 {o.Numbers.Count} 件" +
-                             (o.ChannelCount > 0 ? $" / 同時通話 {o.ChannelCount} 本" : "") +
-                             (string.IsNullOrWhiteSpace(o.CaseName) ? "" : $" / 案件 {o.CaseName}"));
+        if (_session.Order is { IsEmpty: false } order)
+            _session.Log.Add($"作業指示：番号 {order.Numbers.Count} 件" +
+                             (order.ChannelCount > 0 ? $" / 同時通話 {order.ChannelCount} 本" : "") +
+                             (string.IsNullOrWhiteSpace(order.CaseName) ? "" : $" / 案件 {order.CaseName}"));
         else
         {
             _session.Order = null;
