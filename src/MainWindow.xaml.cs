@@ -99,7 +99,7 @@ namespace HikariDenwaProbe
         private async Task OfferRestoreAsync()
         {
             _session.Log.Add("前回の作業用のネットワーク設定が残っています");
-            string description = string.Join(Environment.NewLine, System.Linq.Enumerable.Select(_journal.Pending, a => "・" + a.Description));
+            string description = string.Join(Environment.NewLine, _journal.Pending.Select(a => "・" + a.Description));
 
             MessageBoxResult answer = MessageBox.Show(
                 this,
@@ -329,7 +329,7 @@ namespace HikariDenwaProbe
             ShowIf(RetryButton, _current?.CanRetry ?? false);
             RetryButton.Content = _current?.RetryLabel ?? "やり直す";
             // The line-check button is hidden while that step itself is shown.
-            ShowIf(LineCheckButton, !(_current is LineCheckStep));
+            ShowIf(LineCheckButton, _current is not LineCheckStep);
             AbortButton.Content = _current?.AbortLabel ?? "中断して元に戻す";
 
             string primary = _current?.PrimaryActionLabel;
@@ -374,7 +374,7 @@ namespace HikariDenwaProbe
             // dispatcher, so the call is re-posted there, where the check then passes.
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.BeginInvoke(new System.Action(() => OnLogAdded(entry)));
+                Dispatcher.BeginInvoke(new Action(() => OnLogAdded(entry)));
                 return;
             }
 

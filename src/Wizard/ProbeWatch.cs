@@ -1,4 +1,5 @@
 using PacketDotNet;
+using HikariDenwa.Core.Cleanup;
 using HikariDenwa.Core.Network;
 using HikariDenwaProbe.Capture;
 using HikariDenwaProbe.Diagnosis;
@@ -12,7 +13,7 @@ namespace HikariDenwaProbe.Wizard;
 public sealed class ProbeWatch : IDisposable
 {
     private readonly ProbeSession _session;
-    private readonly HikariDenwa.Core.Cleanup.RestoreJournal _journal;
+    private readonly RestoreJournal _journal;
 
     private LinkMonitor? _linkMonitor;
     private IPacketSource? _capture;
@@ -22,7 +23,7 @@ public sealed class ProbeWatch : IDisposable
     private volatile bool _suppressLinkNoise;
     private bool _loggedRegistered;
 
-    public ProbeWatch(ProbeSession session, HikariDenwa.Core.Cleanup.RestoreJournal journal)
+    public ProbeWatch(ProbeSession session, RestoreJournal journal)
     {
         _session = session;
         _journal = journal;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using HikariDenwa.Core.Theme;
 using HikariDenwaProbe.Diagnosis;
 using HikariDenwaProbe.Order;
 
@@ -58,17 +59,17 @@ public partial class ResultStep : WizardStep
 
         VerdictHeadline.Text = verdict.Headline;
         VerdictReason.Text = verdict.Reason;
-        HikariDenwa.Core.Theme.StatusProps.SetState(VerdictBox,
+        StatusProps.SetState(VerdictBox,
             verdict.Conclusion switch
             {
-                ProbeConclusion.BothNormal => HikariDenwa.Core.Theme.StatusState.Ok,
-                ProbeConclusion.LineBad or ProbeConclusion.TerminalBad => HikariDenwa.Core.Theme.StatusState.Error,
-                ProbeConclusion.Inconclusive => HikariDenwa.Core.Theme.StatusState.Warn,
-                _ => HikariDenwa.Core.Theme.StatusState.Idle,
+                ProbeConclusion.BothNormal => StatusState.Ok,
+                ProbeConclusion.LineBad or ProbeConclusion.TerminalBad => StatusState.Error,
+                ProbeConclusion.Inconclusive => StatusState.Warn,
+                _ => StatusState.Idle,
             });
 
         // どこで止まっているかを、上から順に並べる
-        var funnel = ProbeFunnel.Build(_session.LineInfo, _session.ToEvidence(), _session.AudioQuality);
+        var funnel = ProbeFunnel.Build(_session.LineInfo, evidence, _session.AudioQuality);
         // ToList gives the list a fixed set of rows rather than a query that runs again each time
         // it is enumerated.
         FunnelList.ItemsSource = funnel
@@ -118,11 +119,11 @@ public partial class ResultStep : WizardStep
     /// <summary>
     /// Every state other than Ok and Bad shows as Idle.
     /// </summary>
-    private static HikariDenwa.Core.Theme.StatusState ToStatus(FunnelState state) => state switch
+    private static StatusState ToStatus(FunnelState state) => state switch
     {
-        FunnelState.Ok => HikariDenwa.Core.Theme.StatusState.Ok,
-        FunnelState.Bad => HikariDenwa.Core.Theme.StatusState.Error,
-        _ => HikariDenwa.Core.Theme.StatusState.Idle,
+        FunnelState.Ok => StatusState.Ok,
+        FunnelState.Bad => StatusState.Error,
+        _ => StatusState.Idle,
     };
 
     /// <summary>

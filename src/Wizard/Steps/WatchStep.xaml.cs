@@ -162,7 +162,7 @@ public partial class WatchStep : WizardStep
         {
             LinkVerdict.BothConnected when _session.IsBridgeSettling => (
                 "… つなぎました。通信が始まるのを待っています",
-                $"つなぐ設定の性質上、通り始めるまで少しかかります" +
+                "つなぐ設定の性質上、通り始めるまで少しかかります" +
                 $"（あと {_session.BridgeSettlingSecondsLeft} 秒ほど）。" +
                 "この間につながらなくても異常ではありません。",
                 StatusState.Warn),
