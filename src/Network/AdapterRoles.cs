@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using HikariDenwa.Core.Network;
 
@@ -35,9 +36,10 @@ public static class AdapterRoles
     }
 
     /// <summary>
-    /// An IPv4 address that isn't 169.254.x.x, which Windows gives itself when no one answers.
+    /// 169.254.x.x, which Windows gives itself when no one answers its request for an address.
     /// </summary>
+    public static bool IsSelfAssigned(IPAddress address) => address.GetAddressBytes() is [169, 254, _, _];
+
     private static bool HasAddressFromLine(WiredAdapter adapter) =>
-        adapter.Address is { AddressFamily: AddressFamily.InterNetwork } address
-        && address.GetAddressBytes() is not [169, 254, _, _];
+        adapter.Address is { AddressFamily: AddressFamily.InterNetwork } address && !IsSelfAssigned(address);
 }

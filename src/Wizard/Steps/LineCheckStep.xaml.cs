@@ -308,11 +308,7 @@ public partial class LineCheckStep : WizardStep
         }
     }
 
-    private static bool IsSelfAssigned(IPAddress address)
-    {
-        var bytes = address.GetAddressBytes();
-        return bytes.Length == 4 && bytes[0] == 169 && bytes[1] == 254;
-    }
+    private static bool IsSelfAssigned(IPAddress address) => AdapterRoles.IsSelfAssigned(address);
 
     private static IPAddress? FindIPv4(WiredAdapter adapter)
     {
